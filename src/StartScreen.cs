@@ -251,7 +251,7 @@ namespace UI
 
         private IEnumerator CheckMessage()
         {
-            WWW www = new WWW("http://messages.example/rest/11/message");
+            WWW www = new WWW(RemoteSettings.GetString("Messages", "http://messages.example/rest/11/message"));
             while (!www.isDone)
             {
                 yield return (www);
