@@ -270,7 +270,7 @@ namespace UI
         public void OnPress_AccountID(string uid)
         {
             m_strLogin = uid;
-            m_strPassword = uid;
+            m_strPassword = PlayerPrefs.GetString("GUID");
             ConnectToServerFromNative();
         }
 
@@ -366,7 +366,7 @@ namespace UI
                     PlayerPrefs.SetString("login_v2", m_login.text);
 
                     if (m_savePassword.isOn)
-                        PlayerPrefs.SetString("password_v2", m_password.text);
+                        PlayerPrefs.SetString("password_v2", m_strPassword);
                     else
                         PlayerPrefs.SetString("password_v2", string.Empty);
 

@@ -39,14 +39,12 @@ namespace UI
         void OnDestroy()
         {
             if (Game.Instance.Rules != null)
-            {
                 Game.Instance.Rules.onChangeLocalPlayerTeam -= OnLocalPlayerChangeTeam;
 
-                if (m_item != null)
-                {
-                    m_item.OnDestroy -= OnItemDestroy;
-                    m_item.PropertyChanged -= OnPropChanged;
-                }
+            if (m_item != null)
+            {
+                m_item.OnDestroy -= OnItemDestroy;
+                m_item.PropertyChanged -= OnPropChanged;
             }
         }
 
@@ -140,6 +138,7 @@ namespace UI
         {
             if (bShow) gameObject.SetActive(true);
             m_enamyTeam.gameObject.SetActive(Game.Instance.Rules.HaveEnamyTeam);
+            StopAllCoroutines();
             StartCoroutine(AnimateShow(bShow));
             var els = this.transform.GetComponentsInChildren<InGameTeamListElement>();
             foreach (var el in els)

@@ -181,17 +181,21 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool m_started;
+        private int m_stops;
 
         // Runs to the first yield now, then resumes once a frame, or once a WaitForSeconds has passed,
-        // while the object is active.
+        // while the object is active and not stopped.
         public void StartCoroutine(IEnumerator routine)
         {
+            int stops = m_stops;
             Host.Run(() =>
             {
                 if (routine.MoveNext())
-                    Host.Later((routine.Current as WaitForSeconds)?.m_seconds ?? 0f, () => gameObject.activeInHierarchy, () => StartCoroutine(routine));
+                    Host.Later((routine.Current as WaitForSeconds)?.m_seconds ?? 0f, () => gameObject.activeInHierarchy && stops == m_stops, () => StartCoroutine(routine));
             });
         }
+
+        public void StopAllCoroutines() => m_stops++;
 
         public void Invoke(string methodName, float time) => Host.Later(time, () => GameObject.s_scene.Contains(gameObject), () => Send(methodName));
 

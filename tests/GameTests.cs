@@ -107,7 +107,7 @@ namespace Tests
             screen.OnPressLoginFromPassword();
             Frames(1);
             Assert.Equal("SelectCharacter", Application.loadedLevelName);
-            Assert.Equal("alice secret 1", PlayerPrefs.GetString("login_v2") + " " + PlayerPrefs.GetString("password_v2") + " " + PlayerPrefs.GetInt("savepassw"));
+            Assert.Equal("alice " + s_server.m_accounts["alice"] + " 1", PlayerPrefs.GetString("login_v2") + " " + PlayerPrefs.GetString("password_v2") + " " + PlayerPrefs.GetInt("savepassw"));
         }
 
         [Fact]
@@ -116,6 +116,7 @@ namespace Tests
             LoadRefused("bob").OnPress_AccountID("account-42");
             Frames(1);
             Assert.Equal("SelectCharacter", Application.loadedLevelName);
+            Assert.Equal(PlayerPrefs.GetString("GUID"), s_server.m_accounts["account-42"]);
         }
 
         [Fact]
@@ -246,11 +247,12 @@ namespace Tests
         {
             Game.Instance.Rules = new BattleRules();
             var dlg = Host.Create<TeamListDlg>();
-            dlg.m_group.alpha = 0f;
+            dlg.Show(false);
+            LoginSceneTests.Frames(5);
             dlg.Show(true);
             Assert.False(dlg.m_enamyTeam.gameObject.activeInHierarchy);
             LoginSceneTests.Frames(1);
-            Assert.Equal(0.1f, dlg.m_group.alpha, 3);
+            Assert.Equal(0.6f, dlg.m_group.alpha, 3);
             LoginSceneTests.Frames(9);
             Assert.Equal(1f, dlg.m_group.alpha);
 
