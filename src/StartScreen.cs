@@ -169,7 +169,7 @@ namespace UI
 
         public void ShowOptionsDlg()
         {
-            Transform t = (Transform)Instantiate(m_optionsDlgPref);
+            Transform t = Instantiate(m_optionsDlgPref);
             t.SetParent(transform, false);
         }
 
