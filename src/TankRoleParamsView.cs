@@ -88,13 +88,13 @@ namespace UI
 
 
             int iHpValDiff = CurrVehicle.hardness.Value - DiffVehicle.hardness.Value;
-            int iSpeedVadDiff = CurrVehicle.speed.Value - DiffVehicle.speed.Value;
-            int iAttackSpeedVadDiff = CurrVehicle.attackspeed.Value - DiffVehicle.attackspeed.Value;
+            int iSpeedValDiff = CurrVehicle.speed.Value - DiffVehicle.speed.Value;
+            int iAttackSpeedValDiff = CurrVehicle.attackspeed.Value - DiffVehicle.attackspeed.Value;
             int iDamageValDiff = CurrVehicle.damage.Value - DiffVehicle.damage.Value;
 
             UpdateDiff(m_rpHpFillAdd, m_rpHpFillSub, m_rpHpValueAdd, DiffVehicle.hardness.Value / 2000f, iHpValDiff);
-            UpdateDiff(m_rpSpeedFillAdd, m_rpSpeedFillSub, m_rpSpeedValueAdd, DiffVehicle.speed.Value / 100f, iSpeedVadDiff);
-            UpdateDiff(m_rpAttackSpeedFillAdd, m_rpAttackSpeedFillSub, m_rpAttackSpeedValueAdd, DiffVehicle.attackspeed.Value / 100f, iAttackSpeedVadDiff);
+            UpdateDiff(m_rpSpeedFillAdd, m_rpSpeedFillSub, m_rpSpeedValueAdd, DiffVehicle.speed.Value / 100f, iSpeedValDiff);
+            UpdateDiff(m_rpAttackSpeedFillAdd, m_rpAttackSpeedFillSub, m_rpAttackSpeedValueAdd, DiffVehicle.attackspeed.Value / 100f, iAttackSpeedValDiff);
             UpdateDiff(m_rpDamageFillAdd, m_rpDamageFillSub, m_rpDamageValueAdd, DiffVehicle.damage.Value / 200f, iDamageValDiff);
             if (CurrVehicle.gold_mult != null)
             {
